@@ -100,7 +100,7 @@ namespace ScanBridge
             lock (_writeLock) _writer = writer;
             Connected = true;
             LastError = null;
-            Send(new { type = "hello", role = "revit", addinVersion = AddinVersion, revitVersion = _revitVersion, processId = Environment.ProcessId });
+            Send(new { type = "hello", role = "revit", addinVersion = AddinVersion, revitVersion = _revitVersion, processId = System.Diagnostics.Process.GetCurrentProcess().Id });
 
             // Liveness pulse to the server.
             _heartbeat = new System.Threading.Timer(_ =>
