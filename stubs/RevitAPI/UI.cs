@@ -131,7 +131,15 @@ namespace Autodesk.Revit.UI
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; private set; }
-        public event EventHandler<IdlingEventArgs> Idling;
+
+        // One Revit session: a handler added through any UIApplication object runs on every idle pass.
+        static EventHandler<IdlingEventArgs> idling;
+        public event EventHandler<IdlingEventArgs> Idling
+        {
+            add { lock (raisedLock) idling += value; }
+            remove { lock (raisedLock) idling -= value; }
+        }
+        static readonly object raisedLock = new object();
 
         public UIDocument OpenAndActivateDocument(string fileName)
         {
@@ -144,7 +152,9 @@ namespace Autodesk.Revit.UI
         public void RunEvents()
         {
             foreach (var handler in ExternalEvent.TakeRaised()) handler.Execute(this);
-            Idling?.Invoke(this, new IdlingEventArgs());
+            EventHandler<IdlingEventArgs> handlers;
+            lock (raisedLock) handlers = idling;
+            handlers?.Invoke(this, new IdlingEventArgs());
         }
     }
 
