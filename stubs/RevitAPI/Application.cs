@@ -11,8 +11,8 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB.IFC
 {
-    public enum IFCImportIntent { Parametric, Reference }
-    public enum IFCImportAction { Open, Link }
+    public enum IFCImportIntent { Parametric }
+    public enum IFCImportAction { Open }
 
     public class IFCImportOptions
     {
@@ -66,8 +66,8 @@ namespace Autodesk.Revit.ApplicationServices
             return d;
         }
 
-        /// One direct shape per product entity of the IFC file: a STEP instance whose first attribute is its
-        /// GUID and whose sixth and seventh are references (its placement and its shape).
+        // One direct shape per product entity of the IFC file: a STEP instance whose first attribute is its
+        // GUID and whose sixth and seventh are references (its placement and its shape).
         public Document OpenIFCDocument(string fileName, IFCImportOptions options)
         {
             var d = Project();
@@ -95,7 +95,7 @@ namespace Autodesk.Revit.ApplicationServices
             return BuiltInCategory.OST_GenericModel;
         }
 
-        /// The top-level attributes of a STEP instance, split at commas outside quotes and brackets.
+        // The top-level attributes of a STEP instance, split at commas outside quotes and brackets.
         static List<string> Arguments(string text)
         {
             var args = new List<string>();

@@ -133,11 +133,11 @@ namespace Autodesk.Revit.DB
             if (Column)
             {
                 XYZ x = Geo.Turn(Geo.Square(XYZ.BasisX, ax) ?? Geo.Square(XYZ.BasisY, ax), ax, turn);
-                return new Transform { Origin = A, BasisX = x, BasisY = ax.CrossProduct(x), BasisZ = ax };
+                return new Transform { Origin = A, BasisX = x, BasisZ = ax };
             }
             XYZ up = Geo.Turn(Geo.Square(XYZ.BasisZ, ax) ?? Geo.Square(XYZ.BasisX, ax), ax,
                 get_Parameter(BuiltInParameter.INSTANCE_ROTATION_PARAM).AsDouble());
-            return new Transform { Origin = A, BasisX = ax, BasisY = up.CrossProduct(ax), BasisZ = up };
+            return new Transform { Origin = A, BasisX = ax, BasisZ = up };
         }
         internal void TurnBy(double angle)
         {
@@ -339,7 +339,7 @@ namespace Autodesk.Revit.DB.Architecture
         public ElementId PrimaryHandrailType { get; set; }
         public ElementId SecondaryHandrailType { get; set; }
 
-        /// A railing type with its baluster pattern, posts and two rails, all of one baluster family.
+        // A railing type with its baluster pattern, posts and two rails, all of one baluster family.
         internal static RailingType Make(ElementId baluster, ElementId handrail, double topRailHeight)
         {
             BalusterInfo Info() => new BalusterInfo(baluster);
@@ -399,7 +399,7 @@ namespace Autodesk.Revit.DB.Architecture
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column }
+    public enum StructuralType { Beam, Brace, Column }
 
     public static class StructuralFramingUtils
     {

@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Origin { get; internal set; }
         public XYZ BasisX { get; internal set; }
-        public XYZ BasisY { get; internal set; }
         public XYZ BasisZ { get; internal set; }
     }
 
@@ -135,7 +134,7 @@ namespace Autodesk.Revit.DB
     {
         internal List<XYZ> Points;
         public List<Face> Faces { get; private set; }
-        /// A prism: the profile's points swept along the direction, with its two end faces.
+        // A prism: the profile's points swept along the direction, with its two end faces.
         internal static Solid Extrude(IEnumerable<Curve> profile, XYZ direction, double distance)
         {
             var pts = profile.SelectMany(c => c.Points()).ToList();
@@ -172,13 +171,13 @@ namespace Autodesk.Revit.DB
 
     static class Geo
     {
-        /// The part of v square to the unit axis, normalized; null when v runs along the axis.
+        // The part of v square to the unit axis, normalized; null when v runs along the axis.
         internal static XYZ Square(XYZ v, XYZ axis)
         {
             var p = v - axis * v.DotProduct(axis);
             return p.GetLength() < 1e-6 ? null : p.Normalize();
         }
-        /// v (square to the unit axis) turned right-handedly about it by the angle.
+        // v (square to the unit axis) turned right-handedly about it by the angle.
         internal static XYZ Turn(XYZ v, XYZ axis, double angle) =>
             v * Math.Cos(angle) + axis.CrossProduct(v) * Math.Sin(angle);
     }

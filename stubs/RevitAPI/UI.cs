@@ -80,7 +80,7 @@ namespace Autodesk.Revit.UI
         public void AddItem(PushButtonData item) { Items.Add(item); }
     }
 
-    /// What Revit hands an add-in at start-up; the tabs and panels made are kept for the host to show.
+    // What Revit hands an add-in at start-up; the tabs and panels made are kept for the host to show.
     public class UIControlledApplication
     {
         public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
@@ -147,8 +147,8 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument = new UIDocument(doc);
         }
 
-        /// Stand-in only: what Revit's main loop does between user actions. Runs the handlers of the
-        /// external events raised since the last call, then raises Idling once.
+        // Stand-in only: what Revit's main loop does between user actions. Runs the handlers of the
+        // external events raised since the last call, then raises Idling once.
         public void RunEvents()
         {
             foreach (var handler in ExternalEvent.TakeRaised()) handler.Execute(this);
