@@ -133,13 +133,13 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; private set; }
 
         // One Revit session: a handler added through any UIApplication object runs on every idle pass.
+        static readonly object idlingLock = new object();
         static EventHandler<IdlingEventArgs> idling;
         public event EventHandler<IdlingEventArgs> Idling
         {
-            add { lock (raisedLock) idling += value; }
-            remove { lock (raisedLock) idling -= value; }
+            add { lock (idlingLock) idling += value; }
+            remove { lock (idlingLock) idling -= value; }
         }
-        static readonly object raisedLock = new object();
 
         public UIDocument OpenAndActivateDocument(string fileName)
         {
@@ -153,7 +153,7 @@ namespace Autodesk.Revit.UI
         {
             foreach (var handler in ExternalEvent.TakeRaised()) handler.Execute(this);
             EventHandler<IdlingEventArgs> handlers;
-            lock (raisedLock) handlers = idling;
+            lock (idlingLock) handlers = idling;
             handlers?.Invoke(this, new IdlingEventArgs());
         }
     }
