@@ -398,9 +398,9 @@ namespace ScanBridge
                 default: dims = mm("width") + "x" + mm("depth"); break;
             }
             string section = string.IsNullOrWhiteSpace(m.Section) ? kind : m.Section.Trim();
-            string name = (column ? "BRARIREX Column " : "BRARIREX Framing ") + section + " [" + kind + " " + dims + "]";
+            string name = Edition.TypePrefix + (column ? " Column " : " Framing ") + section + " [" + kind + " " + dims + "]";
             // The name is also the temporary .rfa file name, so characters not allowed in file or
-            // family names are replaced. Brackets become parentheses, for example "BRARIREX Framing
+            // family names are replaced. Brackets become parentheses, for example "<TypePrefix> Framing
             // HEA200 (I 190x200x6.5x10)".
             foreach (char c in "\\/:*?\"<>|{}[];") name = name.Replace(c, c == '[' ? '(' : c == ']' ? ')' : '_');
             return name;
@@ -793,7 +793,7 @@ namespace ScanBridge
             // A grating is keyed negative so that Plate 8 mm and Grating 8 mm get separate types.
             int key = grating ? -mm : mm;
             if (cache.TryGetValue(key, out ElementId got)) return got;
-            string name = "BRARIREX " + (grating ? "Grating " : "Plate ") + mm + " mm";
+            string name = Edition.TypePrefix + " " + (grating ? "Grating " : "Plate ") + mm + " mm";
             FloorType ft = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault(t => t.Name == name);
             double feet = mm / 1000.0 * Ft;
             if (ft == null)
@@ -848,7 +848,7 @@ namespace ScanBridge
                                 ?? new FilteredElementCollector(doc).OfClass(typeof(RailingType))
                                       .Cast<RailingType>().FirstOrDefault();
             if (basis == null) return ElementId.InvalidElementId;     // a project without a railing type
-            string name = "BRARIREX Guard rail " + mm + " mm";
+            string name = Edition.TypePrefix + " Guard rail " + mm + " mm";
             RailingType rt = new FilteredElementCollector(doc).OfClass(typeof(RailingType)).Cast<RailingType>()
                                  .FirstOrDefault(t => t.Name == name)
                              ?? basis.Duplicate(name) as RailingType;

@@ -31,9 +31,9 @@ namespace ScanBridge.Tests
             try
             {
                 Assert.Same(app, BridgeApp.Current);
-                Assert.Equal(new[] { "SIMS 3D" }, controlled.Tabs);
+                Assert.Equal(new[] { Edition.Tab }, controlled.Tabs);
                 RibbonPanel panel = Assert.Single(controlled.Panels);
-                Assert.Equal(("SIMS 3D", "Scan"), (panel.Tab, panel.Name));
+                Assert.Equal((Edition.Tab, "Scan"), (panel.Tab, panel.Name));
                 Assert.Equal(new[] { "Open scan\nmodel", "Bridge\nstatus" }, panel.Items.Select(b => b.Text));
                 foreach (PushButtonData b in panel.Items)
                     Assert.True(typeof(IExternalCommand).IsAssignableFrom(Assembly.LoadFrom(b.AssemblyName).GetType(b.ClassName, true)));
@@ -45,18 +45,18 @@ namespace ScanBridge.Tests
         [Fact]
         public void BridgeStatusTellsNotRunningOrWaiting()
         {
-            Assert.Contains("The SIMS 3D bridge is not running", Status());
+            Assert.Contains($"The {Edition.ProductName} bridge is not running", Status());
             var app = new BridgeApp();
             var controlled = new UIControlledApplication();
             app.OnStartup(controlled);
             try
             {
                 string text = Status();
-                Assert.Contains("Waiting for the SIMS 3D desktop.", text);
+                Assert.Contains($"Waiting for the {Edition.ProductName} desktop.", text);
                 Assert.Contains("Pipe: " + RevitBridgeClient.PipeNameForUser() + "\nAdd-in: 1.0.0", text);
             }
             finally { app.OnShutdown(controlled); }
-            Assert.Contains("The SIMS 3D bridge is not running", Status());
+            Assert.Contains($"The {Edition.ProductName} bridge is not running", Status());
         }
 
         [Fact]
@@ -101,7 +101,7 @@ namespace ScanBridge.Tests
                 writer.WriteLine("{\"type\":\"Status\",\"id\":\"7\"}");
                 JsonElement status = Next();
                 Assert.Equal(("status", "7"), (S(status, "type"), S(status, "id")));
-                Assert.Contains("Connected to the SIMS 3D desktop.", Status());
+                Assert.Contains($"Connected to the {Edition.ProductName} desktop.", Status());
 
                 // Neither gets an answer, and the link stays up: the next answer is the ping's.
                 writer.WriteLine("{not json");

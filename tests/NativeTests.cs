@@ -82,7 +82,7 @@ namespace ScanBridge.Tests
             var (r, doc) = Native(json, ui);
             Assert.True(r.Notes.Count == 0, string.Join("|", r.Notes));
             Assert.Equal((3, 3, 0, 1, 1), (r.Families, r.Framing, r.Columns, r.Failed, r.Kept));
-            Assert.Equal(new[] { "BRARIREX Framing HEA200 (I 190x200x6.5x10)", "BRARIREX Framing HEA200 (I 190x200x6.5x11)", "BRARIREX Column RHS (RHS 300x300x0)" },
+            Assert.Equal(new[] { "Framing HEA200 (I 190x200x6.5x10)", "Framing HEA200 (I 190x200x6.5x11)", "Column RHS (RHS 300x300x0)" }.Select(n => Edition.TypePrefix + " " + n),
                 Fixture.All<Family>(doc).Select(f => f.Name));
             Assert.Equal("HEA200", ByMark<FamilyInstance>(doc, "B2").Name);
 
@@ -114,9 +114,9 @@ namespace ScanBridge.Tests
                 $"{{'tag':'{tag}','grating':{(grating ? "true" : "false")},'outline':[[0,0,3.2],[1,0,3.2],[1,1,3.2]],'thickness':{t},'top':3.2}}";
             var (r, doc) = Native("{'plates':[" + Plate("a", 0.0081) + "," + Plate("b", 0.0079) + "," + Plate("c", 0.008, true) + "," + Plate("d", 0.001) + "]}");
             Assert.Equal(4, r.Floors);
-            Assert.Equal(new[] { "BRARIREX Plate 8 mm", "BRARIREX Plate 8 mm", "BRARIREX Grating 8 mm", "BRARIREX Plate 5 mm" },
+            Assert.Equal(new[] { "Plate 8 mm", "Plate 8 mm", "Grating 8 mm", "Plate 5 mm" }.Select(n => Edition.TypePrefix + " " + n),
                 new[] { "a", "b", "c", "d" }.Select(t => ByMark<Floor>(doc, t).Name));
-            var made = Fixture.All<FloorType>(doc).Where(t => t.Name.StartsWith("BRARIREX")).ToList();
+            var made = Fixture.All<FloorType>(doc).Where(t => t.Name.StartsWith(Edition.TypePrefix + " ")).ToList();
             Assert.Equal(new[] { 8, 8, 5 }, made.Select(t => (int)System.Math.Round(t.GetCompoundStructure().GetWidth() * 304.8)));
             Floor a = ByMark<Floor>(doc, "a");
             Assert.Equal("Level 2", doc.GetElement(a.LevelId).Name);
@@ -131,7 +131,7 @@ namespace ScanBridge.Tests
                 + "{'tag':'R2','path':[[0,2,3.5],[3,2,3.5],[6,2,3.5]],'height':1.1004},{'tag':'R3','path':[[9,0,3]],'height':1.1}]}");
             Assert.Equal((2, 1), (r.Railings, r.Failed));
             Assert.StartsWith("railing R3: ", Assert.Single(r.Notes));
-            RailingType type = Fixture.All<RailingType>(doc).Single(t => t.Name == "BRARIREX Guard rail 1100 mm");
+            RailingType type = Fixture.All<RailingType>(doc).Single(t => t.Name == Edition.TypePrefix + " Guard rail 1100 mm");
             Assert.All(Fixture.All<Railing>(doc), rail => Assert.Equal(type.Name, rail.Name));
             Assert.Equal(1.1 * Ft, type.TopRailHeight, 6);
             BalusterPattern pattern = type.BalusterPlacement.BalusterPattern;
@@ -145,7 +145,7 @@ namespace ScanBridge.Tests
             Railing r1 = ByMark<Railing>(doc, "R1");
             Assert.Equal(3.5 * Ft - 10, r1.get_Parameter(BuiltInParameter.HANDRAILS_BASE_OFFSET_PARAM).AsDouble(), 6);
             DirectShape parts = Assert.Single(Fixture.All<DirectShape>(doc));
-            Assert.Equal("SIMS 3D: measured parts of R1", Fixture.Param(parts, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
+            Assert.Equal(Edition.ProductName + ": measured parts of R1", Fixture.Param(parts, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
             Assert.Equal(4.6 * Ft, parts.get_BoundingBox(null).Max.Z, 3);
         }
 

@@ -19,7 +19,7 @@ namespace ScanBridge.Tests
             var user = Task.Run(() =>
             {
                 using var xdotool = Process.Start(new ProcessStartInfo("xdotool",
-                    "search --sync --name \"Open a SIMS 3D scan model\" windowfocus --sync type --delay 20 \"" + ifc + "\"") { UseShellExecute = false });
+                    $"search --sync --name \"Open a {Edition.ProductName} scan model\" windowfocus --sync type --delay 20 \"" + ifc + "\"") { UseShellExecute = false });
                 xdotool.WaitForExit();
                 Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false }).WaitForExit();
             });

@@ -25,7 +25,7 @@ namespace ScanBridge.Tests
             Assert.Equal("Created 2 pipes and 1 elbows, skipped 2 (too short), failed 0. Pipes only: no IFC model came with this job.", outcome.Message);
             Assert.Equal((2, 1), (outcome.Pipes, outcome.Fittings));
             string saved = Assert.Single(Directory.GetFiles(dir, "*.rvt"));
-            Assert.Matches(@"/SIMS3D plant \d{8}-\d{6}\.rvt$", saved);
+            Assert.Matches("/" + Edition.TypePrefix + @" plant \d{8}-\d{6}\.rvt$", saved);
             Document doc = ui.ActiveUIDocument.Document;
             Assert.Equal(Path.GetFileNameWithoutExtension(saved), doc.Title);
             Assert.Equal(new[] { "scan:p1 conf=0.93", "scan:p2 conf=0.00" },
