@@ -163,6 +163,7 @@ namespace ScanBridge
 
                 foreach (ScanPipe p in scan.Pipes)
                 {
+                    Pipe pipe = null;
                     try
                     {
                         // Structural members and very short pieces are skipped.
@@ -180,7 +181,7 @@ namespace ScanBridge
 
                         Level level = fixedLevel ?? NearestLevelBelow(levels, Math.Min(sp.Z, se.Z));
 
-                        Pipe pipe = Pipe.Create(doc, systemType.Id, pipeType.Id, level.Id, sp, se);
+                        pipe = Pipe.Create(doc, systemType.Id, pipeType.Id, level.Id, sp, se);
 
                         // Size. Take the catalogue size whose outer diameter is closest to the
                         // measured one; if none is within 15%, keep the measured OD.
@@ -205,11 +206,13 @@ namespace ScanBridge
 
                         ++pipesMade;
                         // A repeated Id overwrites the entry, so joints naming it attach to the
-                        // last pipe created with that Id.
-                        created[p.Id] = pipe;
+                        // last pipe created with that Id; a pipe without an Id takes no joints.
+                        if (p.Id != null) created[p.Id] = pipe;
                     }
                     catch (Exception ex)
                     {
+                        // A failed pipe leaves nothing behind in the model.
+                        if (pipe != null) doc.Delete(pipe.Id);
                         ++failed;
                         errors.AppendLine(p.Id + ": " + ex.Message);
                     }
@@ -220,7 +223,7 @@ namespace ScanBridge
                 foreach (ScanJoint joint in scan.Joints ?? new List<ScanJoint>())
                 {
                     // The kind must be exactly "bend"; the comparison is case-sensitive.
-                    if (joint.Kind != "bend" || joint.Vertex == null) continue;
+                    if (joint.Kind != "bend" || joint.Vertex == null || joint.A == null || joint.B == null) continue;
                     if (!created.TryGetValue(joint.A, out Pipe a) || !created.TryGetValue(joint.B, out Pipe b)) continue;
                     XYZ vertex = toXyz(joint.Vertex);
 

@@ -258,9 +258,12 @@ namespace ScanBridge
                 // Revit could not model them natively; their IFC shapes stay.
                 if (keeper.Deleted.Count > 0)
                 {
-                    // These are counted as kept, and the Framing, Columns, Floors and Railings
-                    // totals are left as they were.
+                    // These are counted as kept and taken off the Framing, Columns, Floors and
+                    // Railings totals.
                     result.Kept += keeper.Deleted.Count;
+                    int Gone(BuiltInCategory c) => keeper.DeletedCategories.Count(id => id == new ElementId(c));
+                    result.Framing -= Gone(BuiltInCategory.OST_StructuralFraming); result.Columns -= Gone(BuiltInCategory.OST_StructuralColumns);
+                    result.Floors -= Gone(BuiltInCategory.OST_Floors); result.Railings -= Gone(BuiltInCategory.OST_StairsRailing);
                     result.Notes.Add($"{keeper.Deleted.Count} element(s) Revit could not model natively stay IFC shapes: " +
                                      string.Join("; ", keeper.Reasons.Take(3)));
                 }
@@ -277,11 +280,11 @@ namespace ScanBridge
                         t2.Start();
                         try
                         {
-                            // All shapes go in one delete. If it throws, the whole replacement is
-                            // rolled back and Replaced stays 0, while the native elements remain.
+                            // All shapes go in one delete. If it throws or the commit does not go
+                            // through, the whole replacement is undone and Replaced stays 0, while
+                            // the native elements remain.
                             doc.Delete(shapesToRemove);
-                            t2.Commit();
-                            result.Replaced = shapesToRemove.Count;
+                            if (t2.Commit() == TransactionStatus.Committed) result.Replaced = shapesToRemove.Count;
                         }
                         catch (Exception e) { t2.RollBack(); Note(result, "replace IFC shapes", e); }
                     }
@@ -1075,12 +1078,13 @@ namespace ScanBridge
         /// <summary>
         /// Lets the transaction commit past the failures it meets: every warning is dismissed,
         /// and an error whose failing elements may be deleted is resolved by deleting them; the
-        /// deleted elements and the failure descriptions are recorded for the report.
+        /// deleted elements, their categories and the failure descriptions are recorded for the report.
         /// </summary>
         sealed class KeepGoing : IFailuresPreprocessor
         {
             public readonly HashSet<ElementId> Deleted = new HashSet<ElementId>();
             public readonly HashSet<string> Reasons = new HashSet<string>();
+            public readonly List<ElementId> DeletedCategories = new List<ElementId>();
 
             public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
             {
@@ -1098,6 +1102,7 @@ namespace ScanBridge
                     {
                         // Reasons is a set, so a repeated description is reported once.
                         Reasons.Add(f.GetDescriptionText());
+                        DeletedCategories.AddRange(elems.Select(id => fa.GetDocument().GetElement(id)?.Category?.Id));
                         fa.DeleteElements(elems);
                         foreach (ElementId id in elems) Deleted.Add(id);
                         acted = true;

@@ -203,8 +203,8 @@ namespace ScanBridge
             // step works through app.ActiveUIDocument. The IFC is therefore saved to a new .rvt
             // and reopened by path, so the activated project is the one the pipes and structure go
             // into.
-            doc.SaveAs(target, new SaveAsOptions { OverwriteExistingFile = true });
-            doc.Close(false);
+            try { doc.SaveAs(target, new SaveAsOptions { OverwriteExistingFile = true }); }
+            finally { doc.Close(false); }
             app.OpenAndActivateDocument(target);
             return null;
         }

@@ -103,7 +103,8 @@ namespace ScanBridge.Tests
                 + Bend("e", "f", "bend", "12.3,0,0") + ","   // made: ends 0.3 m and 0.2 m away
                 + Bend("g", "h", "Bend", "22,0,0") + "," + Bend("g", "h", "tee", "22,0,0") + ","
                 + Bend("g", "h", "bend", "22,0.8,0") + ","   // g's end is 0.8 m away
-                + Bend("g", "zz", "bend", "22,0,0") + "]}");
+                + Bend("g", "zz", "bend", "22,0,0") + ","
+                + "{'b':'h','kind':'bend','vertex':[22,0,0]}]}");   // no a: skipped, not thrown
             Assert.Equal(2, o.Fittings);
             Assert.Equal(2, new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PipeFitting).Count());
             Assert.Equal(new[] { false, true, true, false, false, false },
