@@ -576,7 +576,7 @@ namespace ScanBridge
 
         static CurveArrArray ToCurves(List<List<XY>> loops, Func<double, double, XYZ> map, XYZ planeNormal)
         {
-            var out_ = new CurveArrArray();
+            var curveLoops = new CurveArrArray();
             foreach (var loop in loops)
             {
                 var ca = new CurveArray();
@@ -601,9 +601,9 @@ namespace ScanBridge
                         ca.Append(Line.CreateBound(map(p.U, p.V), map(q.U, q.V)));
                     }
                 }
-                out_.Append(ca);
+                curveLoops.Append(ca);
             }
-            return out_;
+            return curveLoops;
         }
 
         static void BuildFraming(Document fam, List<List<XY>> loops)
@@ -618,8 +618,8 @@ namespace ScanBridge
             var curves = ToCurves(loops, (u, v) => new XYZ(x0, u * Ft, v * Ft), XYZ.BasisX);
             Extrusion ex = fam.FamilyCreate.NewExtrusion(true, curves, sp, x1 - x0);
             fam.Regenerate();
-            View v5 = SideView(fam, XYZ.BasisX);
-            LockEnds(fam, v5, ex, XYZ.BasisX, left, right);
+            View view = SideView(fam, XYZ.BasisX);
+            LockEnds(fam, view, ex, XYZ.BasisX, left, right);
         }
 
         static void BuildColumn(Document fam, List<List<XY>> loops)
@@ -634,8 +634,8 @@ namespace ScanBridge
             var curves = ToCurves(loops, (u, v) => new XYZ(u * Ft, v * Ft, z0), XYZ.BasisZ);
             Extrusion ex = fam.FamilyCreate.NewExtrusion(true, curves, sp, z1 - z0);
             fam.Regenerate();
-            View v3 = SideView(fam, XYZ.BasisZ);
-            LockEnds(fam, v3, ex, XYZ.BasisZ, low, up);
+            View view = SideView(fam, XYZ.BasisZ);
+            LockEnds(fam, view, ex, XYZ.BasisZ, low, up);
         }
 
         static ReferencePlane RefPlane(Document fam, string name)
@@ -871,12 +871,12 @@ namespace ScanBridge
         /// tried on its own, so one refused setting does not stop the others.</summary>
         static void OnlyTopRail(Document doc, RailingType t)
         {
-            var placement = (BalusterPlacement)null;
+            BalusterPlacement placement = null;
             try { placement = t.BalusterPlacement; } catch { }
 
             // the baluster pattern's members are removed last-first; the pattern always keeps
             // at least one member, so that one is emptied instead
-            var bal = (BalusterPattern)null;
+            BalusterPattern bal = null;
             try { bal = placement?.BalusterPattern; } catch { }
             if (bal != null)
             {
@@ -889,7 +889,7 @@ namespace ScanBridge
                 try { bal.ExcessLengthFillBalusterId = ElementId.InvalidElementId; } catch { }
             }
 
-            var pp = (PostPattern)null;
+            PostPattern pp = null;
             try { pp = placement?.PostPattern; } catch { }
             if (pp != null)
             {
