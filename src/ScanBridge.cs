@@ -264,7 +264,7 @@ namespace ScanBridge
                 Category cat = el.Category;
                 // Scope boxes are skipped because one spans the whole model and would set the
                 // frame on its own.
-                if (cat == null || cat.CategoryType != CategoryType.Model || (long)cat.Id.Value == (long)BuiltInCategory.OST_VolumeOfInterest) continue;
+                if (cat == null || cat.CategoryType != CategoryType.Model || cat.Id.Value == (long)BuiltInCategory.OST_VolumeOfInterest) continue;
                 BoundingBoxXYZ b = el.get_BoundingBox(view);
                 if (b == null) continue;
                 any = true;
@@ -405,8 +405,8 @@ namespace ScanBridge
             if (bridge == null) text = "The SIMS 3D bridge is not running in this Revit session.\r\n\r\nRestart Revit. If this persists,"
                 + " reinstall the add-in from the SIMS 3D desktop app.";
             else if (bridge.Connected) text = "Connected to the SIMS 3D desktop.\r\n\r\nPipe: " + RevitBridgeClient.PipeNameForUser()
-                + "\r\nAdd-in: 1.0.0\r\nCompleted jobs can be sent from the desktop with Open in Revit.";
-            else text = "Waiting for the SIMS 3D desktop.\r\n\r\nPipe: " + RevitBridgeClient.PipeNameForUser() + "\r\nAdd-in: 1.0.0"
+                + "\r\nAdd-in: " + RevitBridgeClient.AddinVersion + "\r\nCompleted jobs can be sent from the desktop with Open in Revit.";
+            else text = "Waiting for the SIMS 3D desktop.\r\n\r\nPipe: " + RevitBridgeClient.PipeNameForUser() + "\r\nAdd-in: " + RevitBridgeClient.AddinVersion
                 + "\r\n" + (String.IsNullOrEmpty(bridge.LastError) ? "Start SIMS 3D, then press Open in Revit in the Results tab."
                     : "Last error: " + bridge.LastError);
             TaskDialog.Show("SIMS 3D bridge", text);
